@@ -6,7 +6,7 @@
  * verified store however the run ends, and turns the RunResult into a summary and an exit code: 0
  * for done or declined, 1 for failure, 2 for a bad option and 130 for stopped.
  */
-using Obrazo.Downloads.Engine;
+using Downloads.Engine;
 using Spectre.Console;
 using Spectre.Console.Rendering;
 
@@ -224,7 +224,7 @@ internal sealed class App
             lines.Add(Texts.Count(r.Failed.Count, "file", "files") + " could not be downloaded this time.");
             // Only distinct error kinds are listed, so three failures of two kinds give one count
             // line and two messages.
-            foreach (var kind in r.Failed.Select(x => x.Kind).Distinct())
+            foreach (var kind in r.Failed.Select(x => x.Reason).Distinct())
                 lines.Add(Markup.Escape(Texts.ErrorMessage(kind)));
         }
         lines.Add("Everything already downloaded is kept. Run the program again to finish.");

@@ -4,7 +4,7 @@
  * own bar and to the overall bar. Finish counts completed files with Interlocked, relabels the
  * overall line, and fills it once every file has finished.
  */
-using Obrazo.Downloads.Engine;
+using Downloads.Engine;
 using Spectre.Console;
 
 namespace ValtaVia;
@@ -66,7 +66,7 @@ public sealed class LiveProgress(ProgressContext ctx, long bytesToDownload, int 
         {
             if (_task is null) return;
             if (error is not null)
-                _task.Description = _name + " [grey](" + (error == ErrorKind.Cancelled ? "stopped" : "will retry next time") + ")[/]";
+                _task.Description = _name + " [grey](" + (error == ErrorKind.Stopped ? "stopped" : "will retry next time") + ")[/]";
             _task.StopTask();
         }
 

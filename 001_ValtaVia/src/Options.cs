@@ -17,11 +17,11 @@ public sealed record Options
     /// <summary>Where the list of files comes from (a URL or a file).</summary>
     public string Manifest { get; init; } = "https://media.example/downloads/manifest.json";
 
-    /// <summary>The collections to download; empty means all of them.</summary>
-    public IReadOnlyList<string> Collections { get; init; } = [];
+    /// <summary>The collections to download; empty means all of them, null means not given.</summary>
+    public IReadOnlyList<string>? Collections { get; init; }
 
-    /// <summary>The versions (<c>original</c> / <c>improved</c>) to download; empty means all of them.</summary>
-    public IReadOnlyList<string> Versions { get; init; } = [];
+    /// <summary>The versions (<c>original</c> / <c>improved</c>) to download; empty means all of them, null means not given.</summary>
+    public IReadOnlyList<string>? Versions { get; init; }
 
     /// <summary>Where the files go.</summary>
     public string? Dest { get; init; }

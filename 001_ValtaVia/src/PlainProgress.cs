@@ -5,7 +5,7 @@
  * Totals use Interlocked, so concurrent updates are not lost.
  */
 using System.Diagnostics;
-using Obrazo.Downloads.Engine;
+using Downloads.Engine;
 
 namespace ValtaVia;
 
@@ -36,7 +36,7 @@ public sealed class PlainProgress : IRunProgress
         if (((Handle)handle).Fetched)
         {
             Console.WriteLine(failure is null ? $"done: {file.File.Path}"
-                : failure == ErrorKind.Cancelled ? $"stopped: {file.File.Path}"
+                : failure == ErrorKind.Stopped ? $"stopped: {file.File.Path}"
                 : $"failed: {file.File.Path} ({failure})");
         }
         if (done == files) Report(force: true);

@@ -8,7 +8,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Obrazo.Downloads.Engine;
+using Downloads.Engine;
 using Spectre.Console;
 
 namespace ValtaVia;

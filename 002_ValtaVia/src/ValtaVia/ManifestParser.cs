@@ -19,7 +19,7 @@ namespace ValtaVia;
 public sealed class ManifestException(string message, string detail, Exception? inner = null)
     : Exception(message, inner)
 {
-    private readonly string _detail = detail;
+    public string Detail { get; } = detail;
 }
 
 /// <summary>
