@@ -25,7 +25,8 @@ public sealed class FileDownloader(HttpClient http, VerifiedStore verified, ILog
                 return FileOutcome.AlreadyComplete;
             }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(file.FullPath)!);
+            try { Directory.CreateDirectory(Path.GetDirectoryName(file.FullPath)!); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { throw Refused(file.FullPath, e); }
             var part = new FileInfo(file.PartPath);
             var have = part.Exists && (size is null || part.Length <= size) ? part.Length : 0;
             if (have != size) have = await FetchAsync(file, size, have, progress, ct).ConfigureAwait(false);
@@ -41,7 +42,8 @@ public sealed class FileDownloader(HttpClient http, VerifiedStore verified, ILog
                 throw new DownloadException(ErrorKind.Corrupt, $"{item.Url}: MD5 does not match, part removed");
             }
 
-            File.Move(file.PartPath, file.FullPath, overwrite: true);
+            try { File.Move(file.PartPath, file.FullPath, overwrite: true); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { throw Refused(file.FullPath, e); }
             verified.Record(item.Path, have);
             return FileOutcome.Downloaded;
         }
@@ -88,17 +90,25 @@ public sealed class FileDownloader(HttpClient http, VerifiedStore verified, ILog
         progress?.Start(have);
         progress?.Status("downloading");
         await using var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        await using var output = new FileStream(file.PartPath, have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None);
+        FileStream output;
+        try { output = new FileStream(file.PartPath, have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { throw Refused(file.PartPath, e); }
+        await using var _ = output;
         var buffer = new byte[81920];
         int n;
         while ((n = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
         {
-            await output.WriteAsync(buffer.AsMemory(0, n), ct).ConfigureAwait(false);
+            try { await output.WriteAsync(buffer.AsMemory(0, n), ct).ConfigureAwait(false); }
+            catch (IOException e) { throw Refused(file.PartPath, e); }
             have += n;
             progress?.Advance(n);
         }
         return have;
     }
+
+    /// <summary>The folder itself failed: a full disk, or anything else that keeps a file from being saved.</summary>
+    private static DownloadException Refused(string path, Exception e) =>
+        new(Errors.Classify(e) == ErrorKind.DiskFull ? ErrorKind.DiskFull : ErrorKind.NotWritable, $"{path}: {e.GetType().Name}: {e.Message}", e);
 
     private static async Task<string> Md5Async(string path, CancellationToken ct)
     {
