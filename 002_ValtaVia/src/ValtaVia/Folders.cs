@@ -44,5 +44,5 @@ public static class Folders
     }
 
     /// <summary>The person's Documents folder.</summary>
-    public static string Documents() => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+    public static string Documents() => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
 }
