@@ -4,7 +4,6 @@
  * another try.
  */
 using System.Net;
-using System.Net.Sockets;
 
 namespace Downloads.Engine;
 
@@ -30,7 +29,6 @@ public static class Errors
     {
         TaskCanceledException or TimeoutException => ErrorKind.Timeout,
         HttpRequestException { HttpRequestError: HttpRequestError.NameResolutionError } => ErrorKind.NoInternet,
-        HttpRequestException { InnerException: SocketException { SocketErrorCode: SocketError.HostNotFound or SocketError.NetworkUnreachable } } => ErrorKind.NoInternet,
         UnauthorizedAccessException => ErrorKind.NotWritable,
         IOException io when IsDiskFull(io) => ErrorKind.DiskFull,
         HttpRequestException or IOException => ErrorKind.Network,
