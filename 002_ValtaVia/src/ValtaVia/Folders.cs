@@ -32,7 +32,7 @@ public static class Folders
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
             log.Write($"folder {folder} cannot be used: {e.GetType().Name}: {e.Message}");
-            return Errors.Classify(e) == ErrorKind.DiskFull ? ErrorKind.DiskFull : ErrorKind.NotWritable;
+            return Errors.Saving(e);
         }
     }
 

@@ -36,6 +36,12 @@ public static class Errors
     };
 
     /// <summary>
+    /// The kind of an exception thrown while saving into the folder: the folder itself failed, so
+    /// it is a full disk or, whatever else it was, a folder that does not take the file.
+    /// </summary>
+    public static ErrorKind Saving(Exception e) => Classify(e) == ErrorKind.DiskFull ? ErrorKind.DiskFull : ErrorKind.NotWritable;
+
+    /// <summary>
     /// ENOSPC (28) and EDQUOT (122) on Unix; ERROR_HANDLE_DISK_FULL (0x27) and ERROR_DISK_FULL
     /// (0x70) on Windows, where they sit in the low word of the HResult.
     /// </summary>

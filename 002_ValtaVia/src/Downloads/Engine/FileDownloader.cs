@@ -106,9 +106,8 @@ public sealed class FileDownloader(HttpClient http, VerifiedStore verified, ILog
         return have;
     }
 
-    /// <summary>The folder itself failed: a full disk, or anything else that keeps a file from being saved.</summary>
     private static DownloadException Refused(string path, Exception e) =>
-        new(Errors.Classify(e) == ErrorKind.DiskFull ? ErrorKind.DiskFull : ErrorKind.NotWritable, $"{path}: {e.GetType().Name}: {e.Message}", e);
+        new(Errors.Saving(e), $"{path}: {e.GetType().Name}: {e.Message}", e);
 
     private static async Task<string> Md5Async(string path, CancellationToken ct)
     {
