@@ -87,8 +87,15 @@ internal sealed class App
         // and the user picks "Choose another folder"; every other path returns.
         while (true)
         {
-            var folder = folderChoice is not null ? Folders.CleanFolder(folderChoice)
+            string folder;
+            // A --dest that cannot be cleaned into a path is a bad option, reported like the others.
+            try
+            {
+                folder = folderChoice is not null ? Folders.CleanFolder(folderChoice)
                        : (_ask ? AskFolder() : Texts.DefaultFolder());
+            }
+            catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException)
+            { Ui.Problem("That is not a folder name: " + folderChoice); return 2; }
             // Cleared so a folder given as an option is tried only once; a retry then asks again
             // or falls back to the default folder.
             folderChoice = null;
