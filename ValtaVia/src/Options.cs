@@ -85,7 +85,7 @@ public sealed record Options
                     // Values that are not numbers, and numbers outside 1 to 16, are both rejected
                     // with the same message.
                     if (!int.TryParse(Value(), out var p) || p < 1 || p > 16)
-                        throw new ArgumentException($"--parallel must be a number from 1 to {16}.");
+                        throw new ArgumentException("--parallel must be a number from 1 to 16.");
                     o = o with { Parallel = p };
                     break;
                 case "--manifest":

@@ -15,7 +15,7 @@ public sealed class CatalogNode
     private readonly List<CatalogNode> _children = new();
     private readonly Dictionary<string, ManifestFile> _byVersion = new(StringComparer.Ordinal);
 
-    internal CatalogNode(string name, string key, CatalogNode? parent) { Name = name; Key = key; this._parent = parent; }
+    internal CatalogNode(string name, string key, CatalogNode? parent) { Name = name; Key = key; _parent = parent; }
 
     public string Name { get; }
     public string Key { get; }

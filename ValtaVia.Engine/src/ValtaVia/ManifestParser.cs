@@ -179,7 +179,7 @@ public static partial class ManifestParser
 
             // Waits grow by two seconds per attempt: 2 s after the first, 4 s after the second, 6
             // s after the third. The fourth attempt throws before reaching this line.
-            await delay(TimeSpan.FromSeconds((long)(2 * attempt)), ct).ConfigureAwait(false);
+            await delay(TimeSpan.FromSeconds(2 * attempt), ct).ConfigureAwait(false);
         }
     }
 
