@@ -13,8 +13,8 @@ namespace ValtaVia;
 /// and a line for each fetched file as it ends.</summary>
 public sealed class PlainProgress : IRunProgress
 {
-    private long bytesToDownload;
-    private int files;
+    private readonly long _bytesToDownload;
+    private readonly int _files;
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private long _bytes;
     private int _done;
@@ -22,8 +22,8 @@ public sealed class PlainProgress : IRunProgress
 
     public PlainProgress(long bytesToDownload, int files)
     {
-        this.bytesToDownload = bytesToDownload;
-        this.files = files;
+        _bytesToDownload = bytesToDownload;
+        _files = files;
     }
 
     public IFileProgress Begin(PlannedFile file) => new Handle(this);
@@ -39,7 +39,7 @@ public sealed class PlainProgress : IRunProgress
                 : failure == ErrorKind.Stopped ? $"stopped: {file.File.Path}"
                 : $"failed: {file.File.Path} ({failure})");
         }
-        if (done == files) Report(force: true);
+        if (done == _files) Report(force: true);
     }
 
     private void Add(long bytes)
@@ -63,18 +63,18 @@ public sealed class PlainProgress : IRunProgress
         // Dividing by at least one second keeps early speeds sensible: 30 MB after 15 s gives 2
         // MB/s.
         var speed = bytes / Math.Max(1, now / 1000.0);
-        var done = bytesToDownload > 0 ? Math.Min(100, 100.0 * bytes / bytesToDownload) : 100;
+        var done = _bytesToDownload > 0 ? Math.Min(100, 100.0 * bytes / _bytesToDownload) : 100;
         Console.WriteLine(string.Create(System.Globalization.CultureInfo.InvariantCulture,
-            $"{done:0}%: {Texts.Size(bytes)} of {Texts.Size(bytesToDownload)}, {Texts.Size((long)speed)}/s, {_done} of {files} files"));
+            $"{done:0}%: {Texts.Size(bytes)} of {Texts.Size(_bytesToDownload)}, {Texts.Size((long)speed)}/s, {_done} of {_files} files"));
     }
 
     private sealed class Handle : IFileProgress
     {
-        private readonly PlainProgress owner;
+        private readonly PlainProgress _owner;
         public bool Fetched { get; private set; }
-        public Handle(PlainProgress owner) => this.owner = owner;
+        public Handle(PlainProgress owner) => _owner = owner;
         public void Start(long bytesOnDisk) { Fetched = true; }
-        public void Advance(long bytes) => owner.Add(bytes);
+        public void Advance(long bytes) => _owner.Add(bytes);
         public void Status(string text) { }
     }
 }
