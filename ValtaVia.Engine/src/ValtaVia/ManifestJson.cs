@@ -1,8 +1,10 @@
-namespace ValtaVia
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace ValtaVia;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, ReadCommentHandling = JsonCommentHandling.Skip)]
+[JsonSerializable(typeof(Manifest))]
+internal sealed partial class ManifestJson : JsonSerializerContext
 {
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptions(PropertyNamingPolicy = global::System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase, ReadCommentHandling = global::System.Text.Json.JsonCommentHandling.Skip)]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::ValtaVia.Manifest))]
-    internal sealed partial class ManifestJson : global::System.Text.Json.Serialization.JsonSerializerContext
-    {
-    }
 }

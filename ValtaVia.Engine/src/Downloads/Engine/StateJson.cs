@@ -1,10 +1,8 @@
-namespace Downloads.Engine
-{
-    using global::System.Collections.Generic;
-    using global::System.Text.Json.Serialization;
+using System.Text.Json.Serialization;
 
-    [JsonSerializable(typeof(Dictionary<string, string>))]
-    internal sealed partial class StateJson : JsonSerializerContext
-    {
-    }
+namespace Downloads.Engine;
+
+[JsonSerializable(typeof(Dictionary<string, string>))]
+internal sealed partial class StateJson : JsonSerializerContext
+{
 }
