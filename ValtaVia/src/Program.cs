@@ -8,7 +8,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Downloads.Engine;
 using Spectre.Console;
 
 namespace ValtaVia;
